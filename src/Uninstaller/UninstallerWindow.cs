@@ -378,8 +378,6 @@ public class UninstallerWindow : Window
 
     private static Button CreateButton(string text, bool isPrimary)
     {
-        var navyBg = new SolidColorBrush(Color.FromRgb(19, 38, 75));
-
         var btn = new Button
         {
             Content    = text,
@@ -395,13 +393,13 @@ public class UninstallerWindow : Window
         if (isPrimary)
         {
             btn.Foreground = System.Windows.Media.Brushes.White;
-            btn.Background = navyBg;
+            btn.Background = NavyBrush;
         }
         else
         {
-            btn.Foreground  = navyBg;
-            btn.Background  = new SolidColorBrush(Color.FromRgb(248, 249, 251));
-            btn.BorderBrush = new SolidColorBrush(Color.FromRgb(230, 234, 242));
+            btn.Foreground  = NavyBrush;
+            btn.Background  = BgBrush;
+            btn.BorderBrush = BorderColorBrush;
             btn.BorderThickness = new Thickness(1);
         }
 
