@@ -70,7 +70,7 @@ public class UninstallerWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         ResizeMode = ResizeMode.NoResize;
         Background = BgBrush;
-        FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
+        FontFamily = new FontFamily("Segoe UI");
 
         var root = new StackPanel { Margin = new Thickness(0) };
 
@@ -87,7 +87,7 @@ public class UninstallerWindow : Window
             Text       = "PIXY",
             FontSize   = 22,
             FontWeight = FontWeights.Black,
-            Foreground = System.Windows.Media.Brushes.White
+            Foreground = Brushes.White
         });
         headerStack.Children.Add(new TextBlock
         {
@@ -172,7 +172,7 @@ public class UninstallerWindow : Window
         };
         _logText = new TextBlock
         {
-            FontFamily = new System.Windows.Media.FontFamily("Consolas"),
+            FontFamily = new FontFamily("Consolas"),
             FontSize   = 10,
             Foreground = TextSecBrush,
             TextWrapping = TextWrapping.Wrap
@@ -189,13 +189,13 @@ public class UninstallerWindow : Window
             BorderThickness = new Thickness(0, 1, 0, 0),
             Margin          = new Thickness(0, 16, 0, 0),
             Padding         = new Thickness(28, 16, 28, 20),
-            Background      = System.Windows.Media.Brushes.White
+            Background      = Brushes.White
         };
 
         var btnStack = new StackPanel
         {
             Orientation         = Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right
+            HorizontalAlignment = HorizontalAlignment.Right
         };
 
         _cancelBtn = CreateButton("Cancel", false);
@@ -264,7 +264,7 @@ public class UninstallerWindow : Window
     /// <summary>Runs on a background thread; UI updates go through the dispatcher.</summary>
     private bool RunUninstall()
     {
-        var log = new System.Collections.Generic.List<string>();
+        var log = new List<string>();
         bool success = true;
         _needsReboot = false;
 
@@ -345,18 +345,18 @@ public class UninstallerWindow : Window
         }
     }
 
-    private static System.Collections.Generic.List<string> BuildTargetPaths()
+    private static List<string> BuildTargetPaths()
     {
-        var dirs = new System.Collections.Generic.List<string>();
+        var dirs = new List<string>();
 
         foreach (var year in RevitYears)
         {
-            var allUsers = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
+            var allUsers = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Autodesk", "Revit", "Addins", year.ToString());
             if (HasPixyInstallation(allUsers))
                 dirs.Add(allUsers);
 
-            var userFolder = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+            var userFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "Autodesk", "Revit", "Addins", year.ToString());
             if (HasPixyInstallation(userFolder))
                 dirs.Add(userFolder);
@@ -383,16 +383,16 @@ public class UninstallerWindow : Window
             Content    = text,
             Width      = 110,
             Height     = 38,
-            FontFamily = new System.Windows.Media.FontFamily("Segoe UI"),
+            FontFamily = new FontFamily("Segoe UI"),
             FontSize   = 13,
             FontWeight = FontWeights.SemiBold,
-            Cursor     = System.Windows.Input.Cursors.Hand,
+            Cursor     = Cursors.Hand,
             BorderThickness = new Thickness(0)
         };
 
         if (isPrimary)
         {
-            btn.Foreground = System.Windows.Media.Brushes.White;
+            btn.Foreground = Brushes.White;
             btn.Background = NavyBrush;
         }
         else
@@ -414,7 +414,7 @@ public class UninstallerWindow : Window
             new Binding("BorderThickness") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
         borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
         var presenterFactory = new FrameworkElementFactory(typeof(ContentPresenter));
-        presenterFactory.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+        presenterFactory.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         presenterFactory.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
         borderFactory.AppendChild(presenterFactory);
         template.VisualTree = borderFactory;
